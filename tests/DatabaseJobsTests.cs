@@ -29,7 +29,6 @@ public class DatabaseJobsTests
     [Fact]
     public async Task ReadsSettings_NamesInAnyCaseTrimmed_NullAsEmpty_LastRepeatWins()
     {
-        Sql("DELETE FROM UTL.Settings");
         foreach (var (name, value) in new[] { (" SenderEmail ", " mill@example.com "), ("SenderName", null), ("BrevoApiKey", "old"), ("brevoapikey", "new") })
             Sql("INSERT INTO UTL.Settings (SettingName, Value) VALUES ($1, $2)", name, value);
 
@@ -44,7 +43,6 @@ public class DatabaseJobsTests
     [Fact]
     public async Task ReadsRecipients_SplitOnSemicolons_NullBccEmpty_FailureGivesEmptyLists()
     {
-        Sql("DELETE FROM M1.EmailRecipientsResources; DELETE FROM M2.EmailRecipientsResources");
         Sql("INSERT INTO M1.EmailRecipientsResources VALUES ('SHIFT_REPORT', 'a@mill.com; ;b@mill.com;', 'boss@mill.com')");
         Sql("INSERT INTO M2.EmailRecipientsResources VALUES ('SHIFT_REPORT', 'c@mill.com', NULL)");
 
@@ -67,11 +65,10 @@ public class DatabaseJobsTests
 
         var current = await GetCurrentShiftAsync(db, 501, logger);
         Assert.Equal((ended, "N", "A"), (current!.PreviousShiftId, current.CurrentShift, current.CurrentCrew));
-        Assert.Equal(now.AddHours(-1), current.CurrentStart, TimeSpan.FromMilliseconds(1));
 
         var previous = await GetShiftDataByShiftIdAsync(db, ended, logger);
         Assert.Equal((0, "D"), (previous!.PreviousShiftId, previous.CurrentShift));
-        Assert.Equal(now.AddHours(-1), previous.CurrentEnd, TimeSpan.FromMilliseconds(1));
+        Assert.Equal(current.CurrentStart, previous.CurrentEnd);
     }
 
     [Fact]

@@ -17,24 +17,22 @@ while (true)
     var context = await listener.GetContextAsync();
     var (request, response) = (context.Request, context.Response);
     var body = await new StreamReader(request.InputStream).ReadToEndAsync();
-    var reply = "";
     if (request.HttpMethod != "POST" || request.Url!.AbsolutePath != "/v3/smtp/email")
         response.StatusCode = 404;
     else if (request.Headers["api-key"] != apiKey)
-        (response.StatusCode, reply) = (401, """{"code":"unauthorized","message":"Key not found"}""");
+        response.StatusCode = 401;
     else if (Recipients(body) is not { Count: > 0 } to)
-        (response.StatusCode, reply) = (400, """{"code":"missing_parameter","message":"to is missing"}""");
+        response.StatusCode = 400;
     else
     {
         var messageId = Guid.NewGuid().ToString("N");
         await File.WriteAllTextAsync(Path.Combine(outbox, messageId + ".json"), body);
         var subject = JsonDocument.Parse(body).RootElement.TryGetProperty("subject", out var s) ? s.GetString() : "";
         Console.WriteLine($"{messageId} to {string.Join(", ", to)}: {subject}");
-        (response.StatusCode, reply) = (201, JsonSerializer.Serialize(new { messageId }));
+        response.StatusCode = 201;
+        response.ContentType = "application/json";
+        await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { messageId })));
     }
-    var bytes = Encoding.UTF8.GetBytes(reply);
-    response.ContentType = "application/json";
-    await response.OutputStream.WriteAsync(bytes);
     response.Close();
 }
 

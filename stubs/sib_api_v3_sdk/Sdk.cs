@@ -18,8 +18,7 @@ namespace sib_api_v3_sdk.Client
 
     public class ApiException : Exception
     {
-        public ApiException(int errorCode, string message) : base(message) => ErrorCode = errorCode;
-        public int ErrorCode { get; }
+        public ApiException(string message) : base(message) { }
     }
 }
 
@@ -82,7 +81,7 @@ namespace sib_api_v3_sdk.Api
             using var response = await Http.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
-                throw new ApiException((int)response.StatusCode, $"Error calling SendTransacEmail: {body}");
+                throw new ApiException($"Error calling SendTransacEmail: {(int)response.StatusCode} {body}");
             return JsonSerializer.Deserialize<CreateSmtpEmail>(body, Json)!;
         }
     }
