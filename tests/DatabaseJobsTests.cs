@@ -23,8 +23,8 @@ public class DatabaseJobsTests
     }
 
     private static int AddShift(int assetId, string shift, DateTime start, DateTime end) =>
-        Sql("INSERT INTO MES.Shift (AssetId, Shift, Crew, StartTime, EndTime) VALUES ($1, $2, 'A', $3, $4) RETURNING ShiftId",
-            assetId, shift, start, end);
+        Sql("INSERT INTO MES.Shift (AssetId, Shift, Crew, StartTime, EndTime) VALUES ($1, $2, $3, $4, $5) RETURNING ShiftId",
+            assetId, shift, "A", start, end);
 
     [Fact]
     public async Task ReadsSettings_NamesInAnyCaseTrimmed_NullAsEmpty_LastRepeatWins()
@@ -43,8 +43,8 @@ public class DatabaseJobsTests
     [Fact]
     public async Task ReadsRecipients_SplitOnSemicolons_NullBccEmpty_FailureGivesEmptyLists()
     {
-        Sql("INSERT INTO M1.EmailRecipientsResources VALUES ('SHIFT_REPORT', 'a@mill.com; ;b@mill.com;', 'boss@mill.com')");
-        Sql("INSERT INTO M2.EmailRecipientsResources VALUES ('SHIFT_REPORT', 'c@mill.com', NULL)");
+        Sql("INSERT INTO M1.EmailRecipientsResources VALUES ($1, $2, $3)", "SHIFT_REPORT", "a@mill.com; ;b@mill.com;", "boss@mill.com");
+        Sql("INSERT INTO M2.EmailRecipientsResources VALUES ($1, $2, $3)", "SHIFT_REPORT", "c@mill.com", null);
 
         var (to, bcc) = await GetRecipientsAsync(db, "M1", logger);
         Assert.Equal(["a@mill.com", "b@mill.com"], to);
@@ -88,7 +88,7 @@ public class DatabaseJobsTests
 
         await InsertEmailRecordAsync(db, "M1", 9001, true, ["a@mill.com", "b@mill.com"], logger);
         Assert.True(await IsEmailAlreadySentAsync(db, "M1", 9001, logger));
-        Assert.Equal(1, Sql("SELECT count(*) FROM M1.ShiftReportEmail WHERE ShiftId = 9001 AND Status = 'Success' AND Recipients = 'a@mill.com; b@mill.com'"));
+        Assert.Equal(1, Sql("SELECT count(*) FROM M1.ShiftReportEmail WHERE ShiftId = $1 AND Status = $2 AND Recipients = $3", 9001, "Success", "a@mill.com; b@mill.com"));
     }
 
     [Fact]
