@@ -298,7 +298,6 @@ namespace ShiftReportEmailService.Helpers
                 var shiftLabel = shiftInfo.CurrentShift == "N" ? "Night" : "Day";
                 // Any mill key other than "M1" is shown as Mill #2.
                 var millDisplay = millKey == "M1" ? "Mill #1" : "Mill #2";
-                var fileDisplay = millKey == "M1" ? "Mill #1" : "Mill #2";
                 var subject = $"{millDisplay} Shift report - {millDate:MM/dd/yyyy} - {shiftLabel} - Crew {shiftInfo.CurrentCrew}";
 
                 var htmlContent = $"<html><body><p>Mill Shift Report - {millDate:dddd, MMMM d} - {shiftLabel} - Crew {shiftInfo.CurrentCrew} generated automatically.</p></body></html>";
@@ -314,7 +313,7 @@ namespace ShiftReportEmailService.Helpers
                 {
                     attachments.Add(new SendSmtpEmailAttachment
                     {
-                        Name = $"{fileDisplay} Shift Report - {millDate:yyyy-MM-dd} {shiftInfo.CurrentShift}-{shiftInfo.CurrentCrew}.pdf",
+                        Name = $"{millDisplay} Shift Report - {millDate:yyyy-MM-dd} {shiftInfo.CurrentShift}-{shiftInfo.CurrentCrew}.pdf",
                         Content = pdfBytes
                     });
                 }
